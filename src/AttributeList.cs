@@ -33,7 +33,7 @@ namespace Dalvavia.Ldap
 
 			foreach (ldapAttributeMapped ma in this) {
 				foreach (ldapAttributeValue av in ma.AttributeVals) {
-					foreach (Dalvavia.Groupware.LdapExt.gwAttribute attr in av.GwAttrsObjs) {
+					foreach (Dalvavia.Ldap.gwAttribute attr in av.GwAttrsObjs) {
 
 						if (((int)attr.Type & (int)Dalvavia.Groupware.PropType.virt) != (int)Dalvavia.Groupware.PropType.virt
 							&& ((int)attr.PropInfo.PropTypeFunc & (int)Dalvavia.Groupware.PropTypeFunc.array) != (int)Dalvavia.Groupware.PropTypeFunc.array

@@ -83,6 +83,7 @@ namespace Dalvavia.Ldap
 				   m_propName == "PR_DLIST_UIDS-TOP")
 			{
 				m_bComplexGwProp = true;
+				m_pInfo = new PropertyInfo( m_propName, 0, (PropertyType) PropType.virt);
 				return;
 			}
 			throw new LdapException( "[$ex_unknown_gw_prop_name|" + m_propName + "]");

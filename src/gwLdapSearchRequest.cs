@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
 using System.Text;
-using libNet.Crypto;
-using libNet.Crypto.X509;
 using System.IO;
 using Dalvavia.Groupware;
 using LdapExt = Dalvavia.Groupware.LdapExt;

@@ -5,7 +5,6 @@ namespace Dalvavia.Ldap
    using System.Xml.Serialization;
    using System.Xml.XPath;
    using System.Collections;
-   using System.Windows.Forms;
    using System.Runtime.CompilerServices;
 
    public class gwMappingsCollection : ArrayList

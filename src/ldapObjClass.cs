@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Windows.Forms;
 using Dalvavia.Groupware;
 
 namespace Dalvavia.Ldap

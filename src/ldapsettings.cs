@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Xml.Serialization;
-using System.Windows.Forms;
 
 namespace Dalvavia.Ldap
 {

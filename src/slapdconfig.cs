@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Collections;
 
-using Dalvavia.Ldap.Mappings;
 using Dalvavia.Groupware;
 using GW602INT = Dalvavia.Groupware.GW602INT;
 
@@ -288,7 +287,7 @@ namespace Dalvavia.Ldap
 			
 			foreach( string file in files )
 			{
-				string sFileTrg = settings.SlapdSchemaPathW + "\\" + Path.GetFileName( file );
+				string sFileTrg = settings.SlapdSchemaPathW + "/" + Path.GetFileName( file );
 				File.Copy( file, sFileTrg, true );
 			}
 		}

@@ -12,6 +12,14 @@ namespace Dalvavia.Groupware.LdapExt
 
 	}
 
+	public class sEq: Eq
+	{
+		public sEq( Property prop):
+			base( prop.Tag, prop.Type, prop.Value)
+		{
+		}
+	}
+
 	public class sLe: Le
 	{
 		public sLe( Property prop):
