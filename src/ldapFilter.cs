@@ -384,8 +384,8 @@ namespace Dalvavia.Ldap
 			{
 				case filterType.equalityMatch:
 					return String.Compare(value, m_assertion.Value, StringComparison.OrdinalIgnoreCase) == 0;
-				case filterType.approxMatch:
-					return String.Compare(removeSpaces(value), removeSpaces(m_assertion.Value), StringComparison.OrdinalIgnoreCase) == 0;
+				case filterType.approxMatch:	// contains, as the backend's Groupware filter
+					return value.IndexOf(m_assertion.Value, StringComparison.OrdinalIgnoreCase) >= 0;
 				case filterType.greaterOrEqual:
 					return compareValues(value, m_assertion.Value) >= 0;
 				case filterType.lessOrEqual:
@@ -394,17 +394,6 @@ namespace Dalvavia.Ldap
 					return m_substrings.match(value);
 			}
 			return false;
-		}
-
-		private static string removeSpaces(string s)
-		{
-			StringBuilder sb = new StringBuilder(s.Length);
-			foreach (char c in s)
-			{
-				if (!Char.IsWhiteSpace(c))
-					sb.Append(c);
-			}
-			return sb.ToString();
 		}
 
 		// numerically when both are numbers, else ordinal ignoring case
