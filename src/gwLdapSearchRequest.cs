@@ -489,7 +489,7 @@ namespace Dalvavia.Ldap
                         addClassAndUidToCols(selectableAtributs_);
 
                         int[] atrs_ = (int[])selectableAtributs_.ToArray(typeof(int));
-                        Row[] pExpr_ = pConn.GwSession.Select(atrs_, andExprFolder, null, 0, entriesToSearch, ref nRowsTotalFolder);
+                        Row[] pExpr_ = pConn.GwSession.Select(atrs_, andExprFolder, null, 0, -1, ref nRowsTotalFolder);
                         checkAbandon();
                         checkTimeLimit();
 
