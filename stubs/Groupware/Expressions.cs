@@ -217,48 +217,33 @@ namespace Dalvavia.Groupware
 	}
 
 	/// <summary>
-	/// A value of the tag equals the value.
+	/// A value of the tag compares to the value as the operator says.
 	/// </summary>
-	public class Eq : BooleanExpression
+	public abstract class Comparison : BooleanExpression
 	{
 		private int m_tag;
 		private object m_value;
+		private string m_op;
 
-		public Eq(int tag, UID value)
+		internal Comparison(int tag, object value, string op)
 		{
 			m_tag = tag;
 			m_value = value;
+			m_op = op;
 		}
 
-		public Eq(int tag, string value)
-		{
-			m_tag = tag;
-			m_value = value;
-		}
-
-		public Eq(int tag, AnsiStringType value)
-		{
-			m_tag = tag;
-			m_value = value == null ? null : value.ToString();
-		}
-
-		public Eq(int tag, PropertyType type, PropertyValue value)
-		{
-			m_tag = tag;
-			m_value = value == null ? null : value.Untyped;
-		}
+		/// <summary>
+		/// true when the order of the stored item to the value meets the operator
+		/// </summary>
+		internal abstract bool Accepts(int cmp);
 
 		internal override bool Match(IDictionary<int, object> values, GWStore store)
 		{
-			return Holds(values, store, m_tag, m_value);
-		}
-
-		internal static bool Holds(IDictionary<int, object> values, GWStore store, int tag, object given)
-		{
-			object item = AsItem(given, tag, store);
-			foreach (object stored in Items(values, tag))
+			object item = AsItem(m_value, m_tag, store);
+			foreach (object stored in Items(values, m_tag))
 			{
-				if (Compare(stored, item) == 0)
+				int? cmp = Compare(stored, item);
+				if (cmp.HasValue && Accepts(cmp.Value))
 					return true;
 			}
 			return false;
@@ -266,7 +251,28 @@ namespace Dalvavia.Groupware
 
 		public override string ToString()
 		{
-			return Show(m_tag, "=", m_value);
+			return Show(m_tag, m_op, m_value);
+		}
+	}
+
+	/// <summary>
+	/// A value of the tag equals the value.
+	/// </summary>
+	public class Eq : Comparison
+	{
+		public Eq(int tag, UID value) : base(tag, value, "=") { }
+
+		public Eq(int tag, string value) : base(tag, value, "=") { }
+
+		public Eq(int tag, AnsiStringType value) : base(tag, value == null ? null : value.ToString(), "=") { }
+
+		public Eq(int tag, PropertyType type, PropertyValue value) : base(tag, value == null ? null : value.Untyped, "=") { }
+
+		internal Eq(int tag, object value) : base(tag, value, "=") { }
+
+		internal override bool Accepts(int cmp)
+		{
+			return cmp == 0;
 		}
 	}
 
@@ -286,7 +292,7 @@ namespace Dalvavia.Groupware
 
 		internal override bool Match(IDictionary<int, object> values, GWStore store)
 		{
-			return !Eq.Holds(values, store, m_tag, m_value);
+			return !new Eq(m_tag, m_value).Match(values, store);
 		}
 
 		public override string ToString()
@@ -341,64 +347,26 @@ namespace Dalvavia.Groupware
 	/// <summary>
 	/// A value of the tag is less than or equal to the value.
 	/// </summary>
-	public class Le : BooleanExpression
+	public class Le : Comparison
 	{
-		private int m_tag;
-		private object m_value;
+		public Le(int tag, PropertyType type, PropertyValue value) : base(tag, value == null ? null : value.Untyped, "<=") { }
 
-		public Le(int tag, PropertyType type, PropertyValue value)
+		internal override bool Accepts(int cmp)
 		{
-			m_tag = tag;
-			m_value = value == null ? null : value.Untyped;
-		}
-
-		internal override bool Match(IDictionary<int, object> values, GWStore store)
-		{
-			object item = AsItem(m_value, m_tag, store);
-			foreach (object stored in Items(values, m_tag))
-			{
-				int? cmp = Compare(stored, item);
-				if (cmp.HasValue && cmp.Value <= 0)
-					return true;
-			}
-			return false;
-		}
-
-		public override string ToString()
-		{
-			return Show(m_tag, "<=", m_value);
+			return cmp <= 0;
 		}
 	}
 
 	/// <summary>
 	/// A value of the tag is greater than or equal to the value.
 	/// </summary>
-	public class Ge : BooleanExpression
+	public class Ge : Comparison
 	{
-		private int m_tag;
-		private object m_value;
+		public Ge(int tag, PropertyType type, PropertyValue value) : base(tag, value == null ? null : value.Untyped, ">=") { }
 
-		public Ge(int tag, PropertyType type, PropertyValue value)
+		internal override bool Accepts(int cmp)
 		{
-			m_tag = tag;
-			m_value = value == null ? null : value.Untyped;
-		}
-
-		internal override bool Match(IDictionary<int, object> values, GWStore store)
-		{
-			object item = AsItem(m_value, m_tag, store);
-			foreach (object stored in Items(values, m_tag))
-			{
-				int? cmp = Compare(stored, item);
-				if (cmp.HasValue && cmp.Value >= 0)
-					return true;
-			}
-			return false;
-		}
-
-		public override string ToString()
-		{
-			return Show(m_tag, ">=", m_value);
+			return cmp >= 0;
 		}
 	}
 
@@ -420,10 +388,10 @@ namespace Dalvavia.Groupware
 		{
 			Array given = m_value as Array;
 			if (given == null)
-				return Eq.Holds(values, store, m_tag, m_value);
+				return new Eq(m_tag, m_value).Match(values, store);
 			foreach (object item in given)
 			{
-				if (Eq.Holds(values, store, m_tag, item))
+				if (new Eq(m_tag, item).Match(values, store))
 					return true;
 			}
 			return false;
