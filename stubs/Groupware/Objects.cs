@@ -166,6 +166,15 @@ namespace Dalvavia.Groupware
 		public string ClassName { get { return DataClassName; } }
 
 		/// <summary>
+		/// the folder holding the object (tag 8)
+		/// </summary>
+		public UID ParentFolder
+		{
+			get { return GetProperty(GWObjectDataClass.eProperty.PrimeParent).UID; }
+			set { SetProperty(GWObjectDataClass.eProperty.PrimeParent, new PropertyValue(value)); }
+		}
+
+		/// <summary>
 		/// start changing the object (the stand-in needs nothing here)
 		/// </summary>
 		public void BeginWrite()
@@ -234,15 +243,6 @@ namespace Dalvavia.Groupware
 		public GWFolder(GWSession ses, UID uid) :
 			base(ses, uid)
 		{
-		}
-
-		/// <summary>
-		/// the folder holding this one (tag 8)
-		/// </summary>
-		public UID ParentFolder
-		{
-			get { return GetProperty(GWObjectDataClass.eProperty.PrimeParent).UID; }
-			set { SetProperty(GWObjectDataClass.eProperty.PrimeParent, new PropertyValue(value)); }
 		}
 	}
 

@@ -21,15 +21,6 @@ namespace Dalvavia.Groupware.LdapExt
 		}
 
 		/// <summary>
-		/// parent folder of the link
-		/// </summary>
-		public UID ParentFolder
-		{
-			get { return GetProperty( GWObjectDataClass.eProperty.PrimeParent).UID; }
-			set { PropertyValue val = new PropertyValue(); val.UID = value; SetProperty( GWObjectDataClass.eProperty.PrimeParent, val); }
-		}
-
-		/// <summary>
 		/// tree level at which the link is replaced by its target
 		/// </summary>
 		public int TranslateLevel
