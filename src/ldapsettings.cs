@@ -79,6 +79,7 @@ namespace Dalvavia.Ldap
 		public void SaveSettingsAs(string m_settingsName)
 		{
 			this.m_settingsName = m_settingsName;
+			m_slapdConfig.GW602BackendDB.m_mapFile = MappingsFileXml;
 			SaveSettings();
 		}
 
