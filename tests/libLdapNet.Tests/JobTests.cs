@@ -66,6 +66,8 @@ namespace libLdapNet.Tests
 			string z = w.Slapd("search", "-z", "1", S, "sub", "(objectClass=*)");
 			Assert.Single(Dns(z));
 			Assert.Contains("result: 4 SIZELIMIT_EXCEEDED\n", z);
+			// the limit counts entries, not the folders searched for them
+			Assert.Equal(new string[] { "cn=Eva Mala,ou=Public contacts," + S }, Dns(w.Slapd("search", "-z", "1", S, "sub", "(cn=Eva*)")));
 			Assert.StartsWith("dn: " + S + "\ndc: mydomain\nobjectClass: top\nobjectClass: dcObject\n\n", w.Slapd("search", S, "base", "(objectClass=*)"));
 			Assert.Contains("result: 32 NO_SUCH_OBJECT\n", w.Slapd("search", "cn=Nobody," + G, "base", "(objectClass=*)"));
 		}
