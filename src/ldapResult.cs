@@ -1,5 +1,3 @@
-using System;
-
 namespace Dalvavia.Ldap
 {
 	/// <summary>
@@ -75,8 +73,6 @@ namespace Dalvavia.Ldap
 		/// </summary>
 		public void sendResult()
 		{
-			if (m_request == null || m_request.Conn == null)
-				throw new InvalidOperationException("[$ex_result_without_connection]");
 			m_request.Conn.sendResult(this);
 		}
 	}
