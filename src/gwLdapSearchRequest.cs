@@ -531,7 +531,7 @@ namespace Dalvavia.Ldap
         private void gwObjectToLdapEntries(gwSession pConn, GWObjectBase pObj, gwMappings pMapps, string baseDN, gwClassMapped pMClass, bool bFolder, bool bAddRdnToDn, ldapRDN rdn, AttributeList attribList, valueTranslator tr)
         {
             //atributy prevedene na LDAP
-            ldapEntry entry = new ldapEntry();
+            ldapEntry entry = new ldapEntry(baseDN);
 
             bool isOidSearch = false;
             // atributy prvku

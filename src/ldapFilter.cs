@@ -45,6 +45,13 @@ namespace Dalvavia.Ldap
 		private ldapAttributeValueAssertion m_assertion;
 		private ldapSubstringsAssertion m_substrings;
 		private string m_text;
+		private bool m_bDnAttributes;
+		private bool m_bExactRule;
+
+		// "1.1" (no attributes, RFC 4511) is the attribute of an extensible match that names none
+		private static readonly ldapAttributeDescription s_noAttribute = new ldapAttributeDescription("1.1");
+		private static readonly string[] s_exactRules = { "caseExactMatch", "2.5.13.5", "caseExactIA5Match",
+			"1.3.6.1.4.1.1466.109.114.1", "octetStringMatch", "2.5.13.17" };
 
 		/// <summary>
 		/// Parses a filter; surrounding spaces are ignored and a bare item ("cn=x") gets its parentheses.
@@ -84,7 +91,7 @@ namespace Dalvavia.Ldap
 		}
 
 		/// <summary>
-		/// Attribute of an item filter (null for and/or/not and an extensible match without one).
+		/// Attribute of an item filter (null for and/or/not, "1.1" for an extensible match without one).
 		/// </summary>
 		public ldapAttributeDescription AttributeDescription
 		{
@@ -239,9 +246,9 @@ namespace Dalvavia.Ldap
 		// extensible = ( attr [":dn"] [":" matchingrule] ":=" value ) / ( [":dn"] ":" matchingrule ":=" value )
 		private void parseExtensible(string attr, string rest, string s)
 		{
-			if (attr.Length > 0)
-				m_desc = parseDesc(attr, s);
-			if (rest.Length >= 4 && String.Compare(rest, 0, ":dn:", 0, 4, StringComparison.OrdinalIgnoreCase) == 0)
+			m_desc = attr.Length > 0 ? parseDesc(attr, s) : s_noAttribute;
+			m_bDnAttributes = rest.Length >= 4 && String.Compare(rest, 0, ":dn:", 0, 4, StringComparison.OrdinalIgnoreCase) == 0;
+			if (m_bDnAttributes)
 				rest = rest.Substring(3);
 			bool bRule = false;
 			if (!rest.StartsWith(":="))
@@ -253,6 +260,7 @@ namespace Dalvavia.Ldap
 				if (rule.Length == 0 || ldapAttributeDescription.scanOid(rule, 0) != rule.Length)
 					throw error(s);
 				bRule = true;
+				m_bExactRule = Array.FindIndex(s_exactRules, r => String.Compare(r, rule, StringComparison.OrdinalIgnoreCase) == 0) >= 0;
 				rest = rest.Substring(nEnd);
 				if (!rest.StartsWith(":="))
 					throw error(s);
@@ -329,14 +337,13 @@ namespace Dalvavia.Ldap
 					return false;
 				case filterType.notFilter:
 					return !((ldapFilter)m_subFilters[0]).match(entry);
-				case filterType.extensibleMatch:
-					return true;
 				case filterType.present:
 				case filterType.equalityMatch:
 				case filterType.substrings:
 				case filterType.greaterOrEqual:
 				case filterType.lessOrEqual:
 				case filterType.approxMatch:
+				case filterType.extensibleMatch:
 					foreach (ldapAttribute attr in entry.Attributes)
 					{
 						if (!isAttributeOf(attr.Name))
@@ -349,7 +356,21 @@ namespace Dalvavia.Ldap
 								return true;
 						}
 					}
-					return false;
+					return m_bDnAttributes && matchDn(entry.Dn);
+			}
+			return false;
+		}
+
+		// the attribute values of the entry's DN (extensible match with :dn:)
+		private bool matchDn(string dn)
+		{
+			foreach (ldapRDN rdn in new ldapDN(dn).RDNs)
+			{
+				foreach (ldapAVA ava in rdn.AVAs)
+				{
+					if (isAttributeOf(ava.attr) && matchValue(ava.value))
+						return true;
+				}
 			}
 			return false;
 		}
@@ -359,6 +380,8 @@ namespace Dalvavia.Ldap
 		{
 			if (name == null)
 				return false;
+			if (m_desc == s_noAttribute)
+				return true;
 			string[] parts = name.Split(';');
 			if (String.Compare(parts[0], m_desc.Type, StringComparison.OrdinalIgnoreCase) != 0)
 				return false;
@@ -392,6 +415,8 @@ namespace Dalvavia.Ldap
 					return compareValues(value, m_assertion.Value) <= 0;
 				case filterType.substrings:
 					return m_substrings.match(value);
+				case filterType.extensibleMatch:
+					return String.Compare(value, m_assertion.Value, m_bExactRule ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase) == 0;
 			}
 			return false;
 		}

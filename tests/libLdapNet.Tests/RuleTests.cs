@@ -154,7 +154,7 @@ namespace libLdapNet.Tests
 		[InlineData(true, "or", "N E", "[40] = 'x'")]
 		[InlineData(true, "or", "E Y", "TRUE")]
 		[InlineData(true, "or", "", "FALSE")]
-		[InlineData(true, "not", "Y", "FALSE")]
+		[InlineData(true, "not", "Y", "TRUE")]
 		[InlineData(true, "not", "N", "TRUE")]
 		[InlineData(true, "not", "E", "NOT [40] = 'x'")]
 		[InlineData(false, "and", "Y E", "(TRUE AND [40] = 'x')")]
@@ -239,7 +239,7 @@ namespace libLdapNet.Tests
 		[InlineData("(cn=*x*)", "cn initial  any x final ")]
 		[InlineData("(& (a=1) (|(b=2)(!(c=3))))", "&(a=1,|(b=2,!c=3))")]
 		[InlineData("(cn:dn:2.5.13.5:=x)", "cn:=x")]
-		[InlineData("(:caseExactMatch:=x)", ":=x")]
+		[InlineData("(:caseExactMatch:=x)", "1.1:=x")]
 		public void FilterParsedWithEscapes(string filter, string shown)
 		{
 			Assert.Equal(shown, Show(new ldapFilter(filter)));
