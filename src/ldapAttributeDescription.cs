@@ -7,7 +7,7 @@ namespace Dalvavia.Ldap
 	/// <summary>
 	/// Attribute description (RFC 4512): attribute type (keystring or numeric OID) and ;options.
 	/// </summary>
-	public class ldapAttributeDescription : IComparable
+	public class ldapAttributeDescription
 	{
 		private string m_name;
 		private string m_type;
@@ -74,16 +74,6 @@ namespace Dalvavia.Ldap
 			if (other == null)
 				return 1;
 			return String.Compare(m_name, other.m_name, StringComparison.OrdinalIgnoreCase);
-		}
-
-		int IComparable.CompareTo(object obj)
-		{
-			return CompareTo(obj as ldapAttributeDescription);
-		}
-
-		public override string ToString()
-		{
-			return m_name;
 		}
 
 		private static LdapException error(string name)

@@ -66,11 +66,6 @@ namespace Dalvavia.Ldap
 			return sb.ToString();
 		}
 
-		public override string ToString()
-		{
-			return ToString2();
-		}
-
 		private static LdapException error(string dn)
 		{
 			return new LdapException("[$ex_invalid_dn|" + dn + "]", ldapResult.eResType.LDAP_INVALID_DN_SYNTAX);
@@ -279,11 +274,6 @@ namespace Dalvavia.Ldap
 			}
 			return sb.ToString();
 		}
-
-		public override string ToString()
-		{
-			return ToString2();
-		}
 	}
 
 	/// <summary>
@@ -326,11 +316,6 @@ namespace Dalvavia.Ldap
 			if (m_hexForm != null && value == m_hexValue)
 				return attr + "=" + m_hexForm;
 			return attr + "=" + escapeValue(value);
-		}
-
-		public override string ToString()
-		{
-			return ToString2();
 		}
 
 		/// <summary>

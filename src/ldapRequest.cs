@@ -50,17 +50,7 @@ namespace Dalvavia.Ldap
 	/// </summary>
 	public class ldapOperation
 	{
-		private int m_msgID;
 		private volatile bool m_abandon;
-
-		/// <summary>
-		/// LDAP message id.
-		/// </summary>
-		public int MsgID
-		{
-			get { return m_msgID; }
-			set { m_msgID = value; }
-		}
 
 		/// <summary>
 		/// Set when the client abandoned the operation.

@@ -11,9 +11,7 @@ namespace Dalvavia.Ldap
 		public enum eResType
 		{
 			LDAP_SUCCESS					= 0,
-			LDAP_OPERATIONS_ERROR			= 1,
 			LDAP_PROTOCOL_ERROR				= 2,
-			LDAP_TIMELIMIT_EXCEEDED			= 3,
 			LDAP_SIZELIMIT_EXCEEDED			= 4,
 			LDAP_NO_SUCH_OBJECT				= 32,
 			LDAP_INVALID_DN_SYNTAX			= 34,
@@ -78,26 +76,15 @@ namespace Dalvavia.Ldap
 	}
 
 	/// <summary>
-	/// Search done result (success) with the number of entries sent.
+	/// Search done result (success).
 	/// </summary>
 	public class ldapSearchResult : ldapResult
 	{
-		private int m_nEntries;
-
 		/// <summary>
 		/// Creates the search done result.
 		/// </summary>
 		public ldapSearchResult(ldapRequest req, int nEntries) : base(req)
 		{
-			m_nEntries = nEntries;
-		}
-
-		/// <summary>
-		/// Number of entries sent.
-		/// </summary>
-		public int NEntries
-		{
-			get { return m_nEntries; }
 		}
 	}
 

@@ -16,11 +16,6 @@ namespace Dalvavia.Groupware.Contacts
 
 		private GWDistributionListMembers m_members;
 
-		public GWDistributionList(GWSession ses) :
-			base(ses)
-		{
-		}
-
 		public GWDistributionList(GWSession ses, UID uid) :
 			base(ses, uid)
 		{

@@ -110,22 +110,6 @@ namespace Dalvavia.Groupware
 			foreach (Property prop in props)
 				SetProperty(prop.Tag, prop.Value);
 		}
-
-		public Property[] GetProperties(int[] tags)
-		{
-			Property[] props = new Property[tags.Length];
-			for (int i = 0; i < tags.Length; i++)
-			{
-				PropertyValue value = GetProperty(tags[i]);
-				PropertyInfo info;
-				lock (m_session.Store)
-					info = m_session.Store.PropertyByTag(tags[i]);
-				props[i].Tag = tags[i];
-				props[i].Type = info != null ? info.PropType : GWValues.TypeOf(value.Untyped);
-				props[i].Value = value;
-			}
-			return props;
-		}
 	}
 
 	/// <summary>

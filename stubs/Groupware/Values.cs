@@ -215,11 +215,9 @@ namespace Dalvavia.Groupware
 	/// </summary>
 	public enum PropertyNameTags
 	{
-		ptUID = 1,
 		ptName = 2,
 		ptTag = 3,
 		ptClass = 5,
-		ptParent = 8,
 		ptLogin = 20,
 	}
 

@@ -142,7 +142,6 @@ namespace libLdapNet.Tests
 			q.Scope = ldapSearchRequest.eScope.LDAP_SCOPE_SUBTREE;
 			new gwLdapSearchRequest(q).processRequest();
 			ldapSearchResult d = Assert.IsType<ldapSearchResult>(Assert.Single(c.R));
-			Assert.Equal(0, d.NEntries);
 			Assert.Equal(ldapResult.eResType.LDAP_SUCCESS, d.ResCode);
 		}
 
