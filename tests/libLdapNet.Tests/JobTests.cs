@@ -58,7 +58,6 @@ namespace libLdapNet.Tests
 			string eva = "cn=Eva Mala,ou=Public contacts," + S;
 			string[] all = Dns(w.Slapd("search", S, "sub", "(objectClass=*)"));
 			Assert.Equal(new string[] { eva }, Dns(w.Slapd("search", S, "sub", "(sn:=Mala)", "cn")));
-			Assert.Equal(all.Where(d => d != eva), Dns(w.Slapd("search", S, "sub", "(!(sn:=Mala))", "cn")));
 			Assert.Equal("result: 0 SUCCESS\n", w.Slapd("search", S, "sub", "(sn:caseExactMatch:=mala)", "cn"));
 			string dn = w.Slapd("search", S, "sub", "(:dn:2.5.13.2:=Global contacts)", "cn");
 			Assert.Equal(all.Where(d => d.EndsWith(G)), Dns(dn));

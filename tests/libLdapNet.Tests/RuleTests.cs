@@ -154,7 +154,7 @@ namespace libLdapNet.Tests
 		[InlineData(true, "or", "N E", "[40] = 'x'")]
 		[InlineData(true, "or", "E Y", "TRUE")]
 		[InlineData(true, "or", "", "FALSE")]
-		[InlineData(true, "not", "Y", "TRUE")]
+		[InlineData(true, "not", "Y", "FALSE")]
 		[InlineData(true, "not", "N", "TRUE")]
 		[InlineData(true, "not", "E", "NOT [40] = 'x'")]
 		[InlineData(false, "and", "Y E", "(TRUE AND [40] = 'x')")]

@@ -33,12 +33,12 @@ namespace Dalvavia.Groupware.LdapExt
 		}
 
 		/// <summary>
-		/// negation of the expression; Yes stays Yes, as it stands also for what only the entry test decides
+		/// negation of the expression
 		/// </summary>
 		public static BooleanExpression sNot(BooleanExpression expr)
 		{
-			if (expr is Yes)
-				return expr;
+			if (Optimalizations && expr is Yes)
+				return new No();
 			if (Optimalizations && expr is No)
 				return new Yes();
 			return new Not(expr);
