@@ -317,7 +317,8 @@ namespace Dalvavia.Ldap
 				GWDistributionList grp = (GWDistributionList) pObj;
 				grp.Members.Load();
 
-				string[] vals = (string[]) ldapVal;
+				// jedina hodnota prichazi od LDAP serializeru jako jednoduchy string
+				string[] vals = ldapVal.GetType() == typeof( System.String) ? new string[]{ (string) ldapVal} : (string[]) ldapVal;
 
 				// Nejprve upravim pocet clenu
 				while( grp.Members.Count > vals.Length)

@@ -55,7 +55,7 @@ namespace Dalvavia.Ldap
                 checkAbandon();
                 checkTimeLimit();
                 
-                entriesToSearch = Slimit;
+                entriesToSearch = Slimit + 1; // o jeden vic, aby se poznalo prekroceni limitu
                 if (Slimit == 0) entriesToSearch = -1;
 
                 if (IsRootSearch() && Scope != eScope.LDAP_SCOPE_ONELEVEL)
@@ -63,10 +63,10 @@ namespace Dalvavia.Ldap
                     ldapEntry fakeBaseEntry = getBaseFakeEntry(Base);
                     if (fakeBaseEntry.testFilter(this))
                     {
+                        checkSizeLimit(true);
                         ldapSearchEntryResult existRes = new ldapSearchEntryResult(this, fakeBaseEntry);
                         existRes.sendResult();
                         ++nEntries;
-                        checkSizeLimit(true);
                     }
                 }
 
@@ -606,11 +606,11 @@ namespace Dalvavia.Ldap
                 
                 ldapDebug.Write(ldapDebugLevel.LDAP_DEBUG_STATS, "[$gw_search_return_entry|{0}]", entry.Dn);
             
+                checkSizeLimit(true);
                 ldapSearchEntryResult res = new ldapSearchEntryResult(this, entry);
                 res.sendResult();
 
                 ++nEntries;
-                checkSizeLimit(true);
                 checkTimeLimit();
             }
             else
@@ -643,11 +643,11 @@ namespace Dalvavia.Ldap
                     if (!bFolder)
                     {
                         ldapDebug.Write(ldapDebugLevel.LDAP_DEBUG_STATS, "[$gw_search_return_entry|{0}]", newEntry.Dn);
+                        checkSizeLimit(true);
                         ldapSearchEntryResult res = new ldapSearchEntryResult(this, newEntry);
                         res.sendResult();
 
                         ++nEntries;
-                        checkSizeLimit(true);
                         checkTimeLimit();
                     }
                     else

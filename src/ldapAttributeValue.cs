@@ -194,7 +194,7 @@ namespace Dalvavia.Ldap
 				{
 					case ldapFilter.filterType.filterSubstrings:
 						filter.SubstringsAssertion.escapeReqex();
-						Regex reSub = new Regex(ldapFiltersubtringToSqlLike(filter, ".*"));
+						Regex reSub = new Regex("^" + ldapFiltersubtringToSqlLike(filter, ".*") + "$");
 						Match sopMatch = reSub.Match(m_statValue);
 						if (sopMatch.Success)
 							return new Yes();
@@ -301,7 +301,10 @@ namespace Dalvavia.Ldap
 				object ga1 = ((gwAttribute) GwAttrsObjs[0]).gwValue2ldapValue(pObj, tr, nFilledTagsList);
 				object ga2 = ((gwAttribute) GwAttrsObjs[1]).gwValue2ldapValue(pObj, tr, nFilledTagsList);
 				if (ga1 == null && ga2 == null)
+				{
 					ldapValue = null;
+					return 2;
+				}
 				if (ga1 == null)
 					ga1 = "";
 				if (ga2 == null)

@@ -79,7 +79,10 @@ namespace libLdapNet.Tests
 			Assert.Single(Dns(z));
 			Assert.Contains("result: 4 SIZELIMIT_EXCEEDED\n", z);
 			// the limit counts entries, not the folders searched for them
-			Assert.Equal(new string[] { "cn=Eva Mala,ou=Public contacts," + S }, Dns(w.Slapd("search", "-z", "1", S, "sub", "(cn=Eva*)")));
+			// exactly as many entries as the limit: success
+			z = w.Slapd("search", "-z", "1", S, "sub", "(cn=Eva*)");
+			Assert.Equal(new string[] { "cn=Eva Mala,ou=Public contacts," + S }, Dns(z));
+			Assert.Contains("result: 0 SUCCESS\n", z);
 			Assert.StartsWith("dn: " + S + "\ndc: mydomain\nobjectClass: top\nobjectClass: dcObject\n\n", w.Slapd("search", S, "base", "(objectClass=*)"));
 			Assert.Contains("result: 32 NO_SUCH_OBJECT\n", w.Slapd("search", "cn=Nobody," + G, "base", "(objectClass=*)"));
 		}

@@ -91,6 +91,9 @@ namespace libLdapNet.Tests
 			Assert.Equal(v.GwAttrsObjs.Count, v.decomposeLdapValue(f == vfMulti ? ldap.Split('|') : (object)ldap, p, 0, tr));
 			for (int i = 0; i < v.GwAttrsObjs.Count; i++)
 				Assert.Equal(Text(jan.GetProperty(p[i].Tag).Untyped), Text(p[i].Value.Untyped));
+			// a distribution list has neither a given name nor a surname: no value
+			Value(f, props).composeLdapValue(Obj("{0301}"), out o, tr, null);
+			Assert.Null(o);
 		}
 
 		[Theory]
@@ -129,6 +132,7 @@ namespace libLdapNet.Tests
 		}
 
 		[Theory]
+		[InlineData("a@x.cz")]
 		[InlineData("a@x.cz|b@x.cz")]
 		[InlineData("a@x.cz|b@x.cz|c@x.cz|d@x.cz")]
 		public void DistributionListTopMembersWritten(string mails)
@@ -137,7 +141,8 @@ namespace libLdapNet.Tests
 			gwAttribute a = Attr("PR_DLIST_EMAILS-TOP", multiVal, s);
 			GWObject team = (GWObject)Obj("{0301}", s);
 			team.BeginWrite();
-			a.constructComplexPropertyGw(mails.Split('|'), team);
+			// one value comes as a plain string
+			a.constructComplexPropertyGw(mails.Contains('|') ? mails.Split('|') : (object)mails, team);
 			team.CommitWrite();
 			Assert.Equal(mails, Text(a.constructComplexPropertyLdap(Obj("{0301}", w.Ses(w.CopyDb("dlist2", w.Dir + "dlist.xml"))))));
 		}
