@@ -33,7 +33,7 @@ namespace Dalvavia.Ldap
         public bool HasSSLURL()
 		{
 			foreach (string url in Urls)
-				if (url.Substring(0, 5).ToLower().Equals("ldaps"))
+				if (url.ToLower().StartsWith("ldaps"))
 					return true;
 			return false;
 		}
@@ -65,13 +65,15 @@ namespace Dalvavia.Ldap
 		{
 			if (property == null || property == "")
 				return "";
+			if (property.IndexOf(' ') != -1)
+				property = "\"" + property + "\"";
 			return "-" + argument + " " + property;
 		}
 
 		public override string ToString()
 		{
 			return
-				String.Format("{0}:{1}:{2}:{3}:{4}:{6}:{7}",
+				String.Format("{0}:{1}:{2}:{3}:{4}:{6}",
 				LdapDebugLevel, Urls.Count,
 				SqlServerName, SqlAppName,
 				SqlUserName, SqlUserPassword,
@@ -121,7 +123,7 @@ namespace Dalvavia.Ldap
 		#endregion
 
 		[XmlElement("LdapDebugLevel", typeof(int))]
-		private int m_ldapDebugLevel;
+		public int m_ldapDebugLevel;
 		[XmlIgnore]
 		public ldapDebugLevel LdapDebugLevel	{get{return (ldapDebugLevel)m_ldapDebugLevel;}set{m_ldapDebugLevel = (int)value;}}
 
@@ -169,6 +171,7 @@ namespace Dalvavia.Ldap
 				SqlAppNameCmdArg + " " +
 				SqlUserNameCmdArg + " " +
 				SqlUserPasswordCmdArg + " " +
+				(ControlPort != 0 ? ControlPortCmdArg + " " : "") +
 				GwUserNameCmdArg + " " +
 				GwUserPasswordCmdArg;
 		}

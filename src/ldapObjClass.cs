@@ -80,7 +80,7 @@ namespace Dalvavia.Ldap
 			else
 				switch (propInfo.PropType)
 				{
-					case PropertyType.GW_TYPE_ASCIIZ:m_sup = eSubAttr.gwTypeNumericString;break;
+					case PropertyType.GW_TYPE_ASCIIZ:m_sup = eSubAttr.gwTypeString;break;
 					case PropertyType.GW_TYPE_BINARY:m_sup = eSubAttr.gwTypeBinary;break;
 					case PropertyType.GW_TYPE_BOOLEAN:m_sup = eSubAttr.gwTypeBoolean;break;
 					case PropertyType.GW_TYPE_BYTE:m_sup = eSubAttr.gwTypeString;break;

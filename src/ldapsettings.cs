@@ -93,8 +93,14 @@ namespace Dalvavia.Ldap
 			System.Xml.XmlTextReader xmlr = new System.Xml.XmlTextReader(fs);
 			xmlr.DtdProcessing = System.Xml.DtdProcessing.Prohibit;
 			xmlr.XmlResolver = null;
-			m_baseSettings = (ldapBaseSettings)serializer.Deserialize(xmlr);
-			xmlr.Close();
+			try
+			{
+				m_baseSettings = (ldapBaseSettings)serializer.Deserialize(xmlr);
+			}
+			finally
+			{
+				xmlr.Close();
+			}
 		}
 
 		private void writeBaseSettings()

@@ -23,6 +23,9 @@ namespace Dalvavia.Ldap
 				TLSCACertificateFile = null;
 				TLSCertificateFile = null;
 				TLSCertificateKeyFile = null;
+				TLSCACertificatePath = null;
+				TLSCipherSuite = null;
+				TLSVerifyClient = null;
 			}
 
 			public void ReadSettings(GWSession ses, bool setPaths)
@@ -31,6 +34,7 @@ namespace Dalvavia.Ldap
 				Property[] props = cfg.GetProperties( new int[]{ 921, 922, 923 });
 				
 				TLSVerifyClient = "never";
+				TLSCipherSuite = null;
 				if( props[0].Value.MVBoolean[0] )
 				{
 					TLSVerifyClient = "try";
@@ -109,6 +113,7 @@ namespace Dalvavia.Ldap
 			TLSSettings.resetToDefault();
 			ldapBackendDB gw = ldapBackendDB.ldapGW602BackendDB;
 			gw.m_mapFile = m_settings.MappingsFileXml;
+			m_databases.Clear();
 			m_databases.Add( gw );
 
 			//restore slapd schemas
@@ -187,15 +192,15 @@ namespace Dalvavia.Ldap
 				tw.WriteLine( "" );
 				tw.WriteLine( "ucdata-path .");
 				tw.WriteLine( "" );
-				tw.WriteLine( "include\t" + settings.SlapdSchemaPath + "/core.schema" );
-				tw.WriteLine( "include\t" + settings.SlapdSchemaPath + "/cosine.schema" );
-				tw.WriteLine( "include\t" + settings.SlapdSchemaPath + "/inetorgperson.schema" );
+				tw.WriteLine( "include\t\"" + settings.SlapdSchemaPath + "/core.schema\"" );
+				tw.WriteLine( "include\t\"" + settings.SlapdSchemaPath + "/cosine.schema\"" );
+				tw.WriteLine( "include\t\"" + settings.SlapdSchemaPath + "/inetorgperson.schema\"" );
 				tw.WriteLine( "# Groupware abstract mapping " );
-				tw.WriteLine( "include\t" + settings.SlapdSchemaPath + "/gw.schema" );
+				tw.WriteLine( "include\t\"" + settings.SlapdSchemaPath + "/gw.schema\"" );
 				tw.WriteLine( "# Nis, samba ... " );
-				tw.WriteLine( "include   " + settings.SlapdSchemaPath + "/nis.schema" );
+				tw.WriteLine( "include   \"" + settings.SlapdSchemaPath + "/nis.schema\"" );
 				tw.WriteLine( "# Mail clients extension (Outlook, Mozilla, Thunderbird,.. )" );
-				tw.WriteLine( "include   " + settings.SlapdSchemaPath + "/extension.schema" );
+				tw.WriteLine( "include   \"" + settings.SlapdSchemaPath + "/extension.schema\"" );
 				tw.WriteLine( "" );
 				tw.WriteLine( "# Define global ACLs to disable default read access." );
 				tw.WriteLine( "" );
@@ -260,11 +265,11 @@ namespace Dalvavia.Ldap
 				tw.WriteLine();
 				tw.WriteLine();
 				tw.WriteLine("# Backend suffix");
-				tw.WriteLine("suffix " + GW602BackendDB.Suffix );
+				tw.WriteLine("suffix \"" + GW602BackendDB.Suffix.Replace( "\\", "\\\\" ) + "\"" );
 				tw.WriteLine();
 				tw.WriteLine();
 				tw.WriteLine("# Mapping file between LDAP <=> GW Classes and attributes (XML file)");
-				tw.WriteLine("mapfile " + GW602BackendDB.MapFile );
+				tw.WriteLine("mapfile \"" + GW602BackendDB.MapFile.Replace( "\\", "\\\\" ) + "\"" );
 				tw.WriteLine();
 			}
 		}

@@ -152,7 +152,7 @@ namespace libLdapNet.Tests
 		{
 			new ldapSettings("fresh", true, w.Dir);
 			string conf = File.ReadAllText(w.Dir + "fresh-slapd.conf");
-			foreach (string l in new string[] { "include\tfresh-schema/core.schema\n", "database gw602\n", "suffix dc=mydomain,dc=com\n", "mapfile fresh-mapp.xml\n" })
+			foreach (string l in new string[] { "include\t\"fresh-schema/core.schema\"\n", "database gw602\n", "suffix \"dc=mydomain,dc=com\"\n", "mapfile \"fresh-mapp.xml\"\n" })
 				Assert.Contains(l, conf);
 			Assert.True(File.Exists(w.Dir + "fresh-schema/inetorgperson.schema"));
 			Assert.Contains("<Url>ldap://</Url>", File.ReadAllText(w.Dir + "fresh-base.xml"));
@@ -166,12 +166,19 @@ namespace libLdapNet.Tests
 			new ldapSettings("again", true, w.Dir);
 			ldapSettings s = new ldapSettings("again", false, w.Dir);
 			s.BaseSettings.Urls.Add("ldap://other:389");
+			s.BaseSettings.LdapDebugLevel = ldapDebugLevel.LDAP_DEBUG_STATS;
 			s.SaveSettings();
 			Assert.Contains("ldap://other:389", File.ReadAllText(w.Dir + "again-base.xml"));
-			s.SaveSettingsAs("copy");
-			Assert.Contains("ldap://other:389", File.ReadAllText(w.Dir + "copy-base.xml"));
-			Assert.NotNull(gwLdapConfig.readConfig(w.Dir + "copy-mapp.xml").MappingsCollection.DefaultMappings);
-			Assert.Contains("mapfile copy-mapp.xml\n", File.ReadAllText(w.Dir + "copy-slapd.conf"));
+			s.SaveSettingsAs("my copy");
+			Assert.Contains("ldap://other:389", File.ReadAllText(w.Dir + "my copy-base.xml"));
+			Assert.NotNull(gwLdapConfig.readConfig(w.Dir + "my copy-mapp.xml").MappingsCollection.DefaultMappings);
+			ldapSettings c = new ldapSettings("my copy", false, w.Dir);
+			Assert.Equal("my copy-mapp.xml", c.SlapdConfig.GW602BackendDB.MapFile);
+			Assert.Equal(ldapDebugLevel.LDAP_DEBUG_STATS, c.BaseSettings.LdapDebugLevel);
+			// back to the defaults: one gw602 database with the default suffix
+			c.SlapdConfig.GW602BackendDB.Suffix = "o=Other";
+			c.SlapdConfig.resetToDefault(c);
+			Assert.Equal("dc=mydomain,dc=com", Assert.Single(c.SlapdConfig.BackendsDBs.Cast<ldapBackendDB>()).Suffix);
 		}
 
 		[Fact]
@@ -179,6 +186,7 @@ namespace libLdapNet.Tests
 		{
 			string schema = File.ReadAllText(w.Dir + "demo-schema/gw.schema");
 			Assert.Contains("NAME 'PR-SURNAME'\n\t DESC 'Surname'\n\t SUP gwTypeString\n", schema);
+			Assert.Contains("SUP gwTypeString\n", new ldapCfgAttributeType(new PropertyInfo("PR_NOTE", 99, PropertyType.GW_TYPE_ASCIIZ)).ToString());
 			Assert.Contains("NAME 'GW'\n\tDESC 'GW'\n\tSUP 'top'\n\tSTRUCTURAL\n\tMUST ( PR-UID $ \n\t\tPR-NAME $ PR-CLASS )", schema);
 			Assert.Contains("NAME 'GW-CONTACT'\n\tDESC 'GW.CONTACT'\n\tSUP 'GW'\n\tSTRUCTURAL\n\tMAY ( PR-SURNAME $ ", schema);
 			gwClassMapped c = w.Config.MappingsCollection.getMappingsByName("common").Classes.findClassByName("GW.CONTACT");
@@ -236,11 +244,12 @@ namespace libLdapNet.Tests
 			b.SqlUserPassword = "pw";
 			b.GwUserName = "admin";
 			b.GwUserPassword = "admin";
+			b.ControlPort = 9009;
 			ArrayList a = new ArrayList();
 			s.addCmdArgs(a);
 			b.addCmdArgs(a);
 			Func<IList, string> pairs = l => string.Join(" ", Enumerable.Range(0, l.Count / 2).Select(i => l[2 * i] + "=" + l[2 * i + 1]).OrderBy(p => p));
-			string opts = "-a=gw602 -d=0 -e=sa -f=cmd-slapd.conf -g=admin -h=ldap:// ldaps://h:636 -o=admin -q=" + w.Db + " -w=pw";
+			string opts = "-a=gw602 -d=0 -e=sa -f=cmd-slapd.conf -g=admin -h=ldap:// ldaps://h:636 -o=admin -p=9009 -q=" + w.Db + " -w=pw";
 			Assert.Equal(opts, pairs(a));
 			Assert.Equal(opts, pairs(new StringTokenizer(" ").Tokenize(s.toCmdLineOptions())));
 		}
