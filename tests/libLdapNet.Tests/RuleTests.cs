@@ -92,7 +92,7 @@ namespace libLdapNet.Tests
 			for (int i = 0; i < v.GwAttrsObjs.Count; i++)
 				Assert.Equal(Text(jan.GetProperty(p[i].Tag).Untyped), Text(p[i].Value.Untyped));
 			// a distribution list has neither a given name nor a surname: no value
-			Value(f, props).composeLdapValue(Obj("{0301}"), out o, tr, null);
+			v.composeLdapValue(Obj("{0301}"), out o, tr, null);
 			Assert.Null(o);
 		}
 
