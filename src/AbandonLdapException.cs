@@ -12,7 +12,7 @@ namespace Dalvavia.Ldap
    * default conctructor;
    */
   public AbandonLdapException()
-   : base((string)null)
+   : base(null)
   {}
 
 

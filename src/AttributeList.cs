@@ -57,8 +57,8 @@ namespace Dalvavia.Ldap
 					al.Add(cur);
 				}
 			}
-			foreach (ldapAttributeMapped close in al) {
-				this.Remove(close);
+			foreach (ldapAttributeMapped attr in al) {
+				this.Remove(attr);
 			}
 		}
 	} //AttributeList

@@ -190,61 +190,61 @@ namespace Dalvavia.Ldap
             checkTimeLimit();
             ldapDebug.WriteLine(ldapDebugLevel.LDAP_DEBUG_STATS, genNSpaces(nlevel) + "Prohledávám uroveň: " + nlevel);
             
-            BooleanExpression m_uidsFilter = null;
-            BooleanExpression m_uidsChildrenFilter = null;
+            BooleanExpression uidsFilter = null;
+            BooleanExpression uidsChildrenFilter = null;
             bool bFolder = false;
 
             switch (this.Scope)
             {
                 case eScope.LDAP_SCOPE_BASE:
-                    m_uidsFilter = new Eq(GWObjectDataClass.eProperty.UID, baseUID);
+                    uidsFilter = new Eq(GWObjectDataClass.eProperty.UID, baseUID);
                     break;
                 case eScope.LDAP_SCOPE_ONELEVEL:
                     if (pMapps.ReadOnlyFlat)
                     {
                         if (IsRootSearch())
                         {
-                            m_uidsChildrenFilter = new Ne(GWObjectDataClass.eProperty.UID, baseUID);
+                            uidsChildrenFilter = new Ne(GWObjectDataClass.eProperty.UID, baseUID);
                         }
                         else
                         {
-                            m_uidsChildrenFilter = null;
+                            uidsChildrenFilter = null;
                         }
                     }
                     else
                     {
-                        m_uidsChildrenFilter = new Eq(GWObjectDataClass.eProperty.PrimeParent, baseUID);
+                        uidsChildrenFilter = new Eq(GWObjectDataClass.eProperty.PrimeParent, baseUID);
                     }
                     break;
                 case eScope.LDAP_SCOPE_SUBTREE:
                     if (pMapps.ReadOnlyFlat)
                     {
                         if (nlevel >= 1) return;
-                        m_uidsChildrenFilter = new Ne(GWObjectDataClass.eProperty.UID, baseUID);
+                        uidsChildrenFilter = new Ne(GWObjectDataClass.eProperty.UID, baseUID);
                     }
                     else
                     {
                         bFolder = true;
-                        m_uidsChildrenFilter = new Eq(GWObjectDataClass.eProperty.PrimeParent, baseUID);
+                        uidsChildrenFilter = new Eq(GWObjectDataClass.eProperty.PrimeParent, baseUID);
                     }
 
                     if (nlevel == 0 )
                     {
-                        m_uidsFilter = new Eq(GWObjectDataClass.eProperty.UID, baseUID);
+                        uidsFilter = new Eq(GWObjectDataClass.eProperty.UID, baseUID);
                     }
 
                     break;
             }
 
              //presearch
-            if (m_uidsFilter != null)
+            if (uidsFilter != null)
             {
-                searchObjects(ses, m_uidsFilter, baseDN, pMapps, false, false, tr);
+                searchObjects(ses, uidsFilter, baseDN, pMapps, false, false, tr);
             }
 
-            if (m_uidsChildrenFilter != null)
+            if (uidsChildrenFilter != null)
             {
-                searchObjects(ses, m_uidsChildrenFilter, baseDN, pMapps, true, bFolder, tr);
+                searchObjects(ses, uidsChildrenFilter, baseDN, pMapps, true, bFolder, tr);
             } 
         }
 
@@ -317,9 +317,9 @@ namespace Dalvavia.Ldap
                 searchFilter = uidFilter;
             }
 
-            Row[] pExpr = pConn.GwSession.Select(atrs, searchFilter, null);
+            Row[] rows = pConn.GwSession.Select(atrs, searchFilter, null);
             
-            GWObjectBase[] pObjs = pConn.GwSession.RowsToObjects(pExpr);
+            GWObjectBase[] pObjs = pConn.GwSession.RowsToObjects(rows);
             checkAbandon();
             checkTimeLimit();
 
@@ -343,9 +343,9 @@ namespace Dalvavia.Ldap
             searchFilter = new And(
                                 uidFilter, new Eq(GWObjectDataClass.eProperty.DataClass, (AnsiStringType)LdapExt.GWLdapVirtualLink.ImplementDataClass));
 
-            Row[] pExpr = pConn.GwSession.Select(atrs, searchFilter, null);
+            Row[] rows = pConn.GwSession.Select(atrs, searchFilter, null);
 
-            GWObjectBase[] pObjs = pConn.GwSession.RowsToObjects(pExpr);
+            GWObjectBase[] pObjs = pConn.GwSession.RowsToObjects(rows);
             checkAbandon();
             checkTimeLimit();
 
@@ -436,17 +436,17 @@ namespace Dalvavia.Ldap
             foreach (gwClassMapped pMC in mappClasses)
             {
                 //pro kazdy nalezeny obsah, patron
-                ArrayList andExpra;
-                ArrayList andExprae;
-                getClassFilters(pMC, trLnkUidsFilter, uidFilter, bFolder, out andExpra, out andExprae, tr);
+                ArrayList andObjFilter;
+                ArrayList andObjFilterE;
+                getClassFilters(pMC, trLnkUidsFilter, uidFilter, bFolder, out andObjFilter, out andObjFilterE, tr);
 
                 AttributeList attrList;
                 AttributeList attrListE;
                 getClassAttributes(pMC, out attrList, out attrListE);
 
                 // uzivatelske filtry
-                BooleanExpression andExpr = LdapExt.helperClass.sAnd(andExprae);
-                BooleanExpression andExprFolder = LdapExt.helperClass.sAnd(andExpra);
+                BooleanExpression andExpr = LdapExt.helperClass.sAnd(andObjFilterE);
+                BooleanExpression andExprFolder = LdapExt.helperClass.sAnd(andObjFilter);
                 checkAbandon();
                 checkTimeLimit();
 
@@ -462,11 +462,11 @@ namespace Dalvavia.Ldap
                     addClassAndUidToCols(selectableAtributs);
 
                     int[] atrs = (int[])selectableAtributs.ToArray(typeof(int));
-                    Row[] pExpr = pConn.GwSession.Select(atrs, andExpr, null, 0, entriesToSearch, ref nRowsTotal);
+                    Row[] rows = pConn.GwSession.Select(atrs, andExpr, null, 0, entriesToSearch, ref nRowsTotal);
                     checkAbandon();
                     checkTimeLimit();
 
-                    pObjs = pConn.GwSession.RowsToObjects(pExpr);
+                    pObjs = pConn.GwSession.RowsToObjects(rows);
 
                     ldapDebug.Write(ldapDebugLevel.LDAP_DEBUG_STATS, "[$gw_search_at_dn_res|{0}]", pObjs.Length);
                     foreach (Dalvavia.Groupware.GWObjectBase pObjBase in pObjs)
@@ -485,15 +485,15 @@ namespace Dalvavia.Ldap
                         (andExprFolder.GetType() != typeof(Dalvavia.Groupware.LdapExt.No)))
                     {
                         ldapDebug.Write(ldapDebugLevel.LDAP_DEBUG_STATS, "[$gw_search_at_dn|{0}|{1}|{2}]", baseDN, andExprFolder.ToString(), "TRUE");
-                        ArrayList selectableAtributs_ = attrList.getSelectablePropertyTags();
-                        addClassAndUidToCols(selectableAtributs_);
+                        ArrayList selectableAtributsFolder = attrList.getSelectablePropertyTags();
+                        addClassAndUidToCols(selectableAtributsFolder);
 
-                        int[] atrs_ = (int[])selectableAtributs_.ToArray(typeof(int));
-                        Row[] pExpr_ = pConn.GwSession.Select(atrs_, andExprFolder, null, 0, -1, ref nRowsTotalFolder);
+                        int[] atrsFolder = (int[])selectableAtributsFolder.ToArray(typeof(int));
+                        Row[] rowsFolder = pConn.GwSession.Select(atrsFolder, andExprFolder, null, 0, -1, ref nRowsTotalFolder);
                         checkAbandon();
                         checkTimeLimit();
 
-                        pObjs = pConn.GwSession.RowsToObjects(pExpr_);
+                        pObjs = pConn.GwSession.RowsToObjects(rowsFolder);
                         ldapDebug.Write(ldapDebugLevel.LDAP_DEBUG_STATS, "[$gw_search_at_dn_res|{0}]", pObjs.Length);
 
                         foreach (Dalvavia.Groupware.GWObjectBase pObjBase in pObjs)
@@ -705,7 +705,7 @@ namespace Dalvavia.Ldap
             return utf16;
         }
 
-        private ldapEntry cloneEntryAndSetRdn(ldapEntry entry, gwClassMapped pMClass, string baseDN, int[] iRNDValuesIndex, bool bAddRdnToDn, bool bOnlyRdn)
+        private ldapEntry cloneEntryAndSetRdn(ldapEntry entry, gwClassMapped pMClass, string baseDN, int[] iRDNValuesIndex, bool bAddRdnToDn, bool bOnlyRdn)
         {
             string newDN = "";
             //rdn'ka
@@ -716,7 +716,7 @@ namespace Dalvavia.Ldap
                 for (int i = 0; i < pMClass.RDNs.Count; ++i)
                 {
                     // mela by se overit, jestli atribut ma za bazi prave jednu hodnotu (zda muze byt v rdn)
-                    ldapAVA ava = new ldapAVA(pMClass.RDNs[i].ToString(), entry.Attributes.findAttribute((string)pMClass.RDNs[i]).Values[iRNDValuesIndex[i]].ToString(), (uint)ldapRDN.dnFormat.LDAP_DN_FORMAT_LDAPV3);
+                    ldapAVA ava = new ldapAVA(pMClass.RDNs[i].ToString(), entry.Attributes.findAttribute((string)pMClass.RDNs[i]).Values[iRDNValuesIndex[i]].ToString(), (uint)ldapRDN.dnFormat.LDAP_DN_FORMAT_LDAPV3);
                     avavalues.Add(ava);
                 }
 
@@ -727,9 +727,9 @@ namespace Dalvavia.Ldap
 
             newDN += baseDN;
 
-            ldapDN rdnn = new ldapDN(newDN);
+            ldapDN dn = new ldapDN(newDN);
 
-            newDN = rdnn.ToString2();
+            newDN = dn.ToString2();
             ldapEntry newEntry = new ldapEntry(newDN);
             if (bOnlyRdn)
             {
@@ -749,8 +749,8 @@ namespace Dalvavia.Ldap
                 foreach (string s in pMClass.RDNs)
                 {
                     ldapAttribute attr = newEntry.Attributes.findAttribute(s);
-                    object tmpval = attr.Values[iRNDValuesIndex[i]];
-                    attr.Values[iRNDValuesIndex[i]] = attr.Values[0];
+                    object tmpval = attr.Values[iRDNValuesIndex[i]];
+                    attr.Values[iRDNValuesIndex[i]] = attr.Values[0];
                     attr.Values[0] = tmpval;
                     ++i;
                 }

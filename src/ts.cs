@@ -10,8 +10,8 @@ namespace Dalvavia.Ldap
 		 * @param[in] checkPoint - Checkpoint to calculate against the current time.
 		 */
 		public ts(cp checkPoint) {
-			cp TS2 = new cp();
-			System.TimeSpan ts = new System.TimeSpan(TS2.m_cp.Ticks - checkPoint.m_cp.Ticks);
+			cp now = new cp();
+			System.TimeSpan ts = new System.TimeSpan(now.m_cp.Ticks - checkPoint.m_cp.Ticks);
 
 			ldapDebug.Write(ldapDebugLevel.gw_sdk_trace, string.Format("[$gw_time_span|{0}]", ts.TotalMilliseconds));
 		}
