@@ -169,8 +169,7 @@ public class gwClassMapped: gwClass
 	/// <param name="pMappedAttributes">mapped attribute list</param>
 	public void updateAttributeList(ldapFilter filter, ArrayList pMappedAttributes)
 	{
-		ldapFilter.filterType nFType= filter.Type;
-		switch(nFType)
+		switch(filter.Type)
 		{
 			case ldapFilter.filterType.andFilter: 
 			case ldapFilter.filterType.orFilter:
@@ -194,8 +193,7 @@ public class gwClassMapped: gwClass
 			case ldapFilter.filterType.substrings:
 			case ldapFilter.filterType.extensibleMatch:
 			{
-				string sAttrDesc= filter.AttributeDescription.Name;
-				ldapAttributeMapped aMapped= getMappedAttribute(sAttrDesc);
+				ldapAttributeMapped aMapped= getMappedAttribute(filter.AttributeDescription.Name);
 				if(aMapped!=null) pMappedAttributes.Add(aMapped);
 				break;
 			}

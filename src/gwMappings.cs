@@ -105,8 +105,8 @@ public class gwMappings
 				{
 					if (smtmp.IndexOf('.')!=-1)
 					{
-						char[] letters = {'.'};
-						string[] parts= smtmp.Split(letters,2); 
+						char[] separators = {'.'};
+						string[] parts= smtmp.Split(separators,2); 
 						gwMappings mappings= cfg.MappingsCollection.getMappingsByName(parts[0]);
 						if (mappings==null)
 							throw new Exception("ClassView: "+smtmp+" not found!");
@@ -154,8 +154,7 @@ public class gwMappings
 		string sUserName= session.AccountName;
 		if (sUserName=="")
 			return;
-		GWSession s= session;
-		Row[] r= s.Select(new int[]{(int)PropertyNameTags.ptName,(int)PropertyNameTags.ptClass},
+		Row[] r= session.Select(new int[]{(int)PropertyNameTags.ptName,(int)PropertyNameTags.ptClass},
 			new And(new BooleanExpression[]{new Eq((int)PropertyNameTags.ptLogin, sUserName),
 			new Eq((int)PropertyNameTags.ptClass, "GW.ACCOUNT")}));
 		if (r.Length<1)

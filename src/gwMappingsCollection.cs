@@ -39,12 +39,12 @@ namespace Dalvavia.Ldap
       {
          BooleanExpression condition = new And(new BooleanExpression[]
          {
-            new Eq(8, ses.SystemUIDs.ConfigsFolderUID),
-            new Eq(5, (AnsiStringType)"GW.FOLDER"),
-            new Eq(2, mappingsRootFolderName)
+            new Eq(GWObjectDataClass.eProperty.PrimeParent, ses.SystemUIDs.ConfigsFolderUID),
+            new Eq((int)PropertyNameTags.ptClass, (AnsiStringType)"GW.FOLDER"),
+            new Eq((int)PropertyNameTags.ptName, mappingsRootFolderName)
          });
 
-         Row[] rows = ses.Select(new int[] { 1 }, condition, (GWSortOrder[])null);
+         Row[] rows = ses.Select(new int[] { GWObjectDataClass.eProperty.UID }, condition, null);
          if (rows.Length != 0)
          {
             GWObjectException[] errors = null;
@@ -69,12 +69,12 @@ namespace Dalvavia.Ldap
 
          foreach (gwMappings mappings in this)
          {
-            int nFolders = 127;
+            int nFolderFlags = 127;
             if (mappings.Name == "mail" || mappings.Name == "mail-flat" || mappings.Name == "mail-ad")
-               nFolders = nMailFolders;
+               nFolderFlags = nMailFolders;
             else if (mappings.Name == "common" || mappings.Name == "common-ad")
-               nFolders = nCommonFolders;
-            mappings.createMappingsConfing(ses, rootFolder.UID, nFolders);
+               nFolderFlags = nCommonFolders;
+            mappings.createMappingsConfing(ses, rootFolder.UID, nFolderFlags);
          }
       }
 

@@ -195,8 +195,8 @@ namespace Dalvavia.Ldap
 					case ldapFilter.filterType.filterSubstrings:
 						filter.SubstringsAssertion.escapeReqex();
 						Regex reSub = new Regex("^" + ldapFiltersubtringToSqlLike(filter, ".*") + "$");
-						Match sopMatch = reSub.Match(m_statValue);
-						if (sopMatch.Success)
+						Match subMatch = reSub.Match(m_statValue);
+						if (subMatch.Success)
 							return new Yes();
 						return new No();
 					case ldapFilter.filterType.filterApproxMatch:

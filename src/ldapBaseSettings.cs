@@ -135,11 +135,11 @@ namespace Dalvavia.Ldap
 			if (Urls.Count > 0)
 			{
 				args.Add("-h");
-				string url = "";
-				foreach (string url1 in Urls)
-					url += url1+" ";
-				url = url.Substring(0, url.Length-1);
-				args.Add(url);
+				string urls = "";
+				foreach (string url in Urls)
+					urls += url+" ";
+				urls = urls.Substring(0, urls.Length-1);
+				args.Add(urls);
 			}
 			args.Add("-d");
 			args.Add(((int)LdapDebugLevel).ToString());

@@ -42,12 +42,12 @@ namespace Dalvavia.Ldap
 			string fullName = "";
 			bool first = true;
 			int i=0;
-			foreach (string attrName in arrGw)
+			foreach (string namePart in arrGw)
 			{
 				if (first)
-					fullName += attrName;
+					fullName += namePart;
 				else
-					fullName += separatorChar+attrName;
+					fullName += separatorChar+namePart;
 				m_gwClasses[i++] = fullName;
 				first = false;
 			}

@@ -199,8 +199,7 @@ namespace Dalvavia.Ldap
 
 		public ldapCfgObjectClass(ClassInfo clInfo)
 		{
-			string className = clInfo.ClassName;
-			m_className = new gwClassName(className);
+			m_className = new gwClassName(clInfo.ClassName);
 			m_name = m_className.LdapClassName;
 			m_sup = m_className.LdapParentClassName;
 			m_desc = clInfo.ClassName;
@@ -243,9 +242,9 @@ namespace Dalvavia.Ldap
 			{
 				retStr = retStr+AttrType+" ( ";
 				int i=0;
-				foreach (ldapCfgAttributeType attrName in attrs)
+				foreach (ldapCfgAttributeType attr in attrs)
 				{
-					retStr = retStr+attrName.Name;
+					retStr = retStr+attr.Name;
 					if (i != attrs.Count-1)
 					{
 						retStr = retStr + " $ ";

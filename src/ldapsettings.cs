@@ -108,10 +108,10 @@ namespace Dalvavia.Ldap
 			try
 			{
 				XmlSerializer serializer = new XmlSerializer(typeof(ldapBaseSettings));
-				System.Xml.XmlTextWriter myXmlSerializer = new System.Xml.XmlTextWriter(BaseSettingsFileW, new System.Text.UTF8Encoding());
-				myXmlSerializer.Formatting = System.Xml.Formatting.Indented;
-				serializer.Serialize(myXmlSerializer, m_baseSettings);
-				myXmlSerializer.Close();
+				System.Xml.XmlTextWriter xmlw = new System.Xml.XmlTextWriter(BaseSettingsFileW, new System.Text.UTF8Encoding());
+				xmlw.Formatting = System.Xml.Formatting.Indented;
+				serializer.Serialize(xmlw, m_baseSettings);
+				xmlw.Close();
 			} 
 			catch (Exception exc)
 			{
