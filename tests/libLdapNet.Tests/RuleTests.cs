@@ -12,7 +12,7 @@ using static libLdapNet.Tests.Work;
 
 namespace libLdapNet.Tests
 {
-	/// <summary>the rules the backend's jobs rest on: filters and values between LDAP and the Groupware</summary>
+	/// <summary>the rules the backend rests on: filters and values between LDAP and the Groupware</summary>
 	[Collection("work")]
 	public class MappingRuleTests
 	{

@@ -11,12 +11,12 @@ using static libLdapNet.Tests.Work;
 
 namespace libLdapNet.Tests
 {
-	/// <summary>the jobs, through the classes as the slapd host and the configure example join them</summary>
+	/// <summary>the backend and the configuration library, through the classes as the slapd host and the configure example join them</summary>
 	[Collection("work")]
-	public class JobTests
+	public class EndToEndTests
 	{
 		private Work w;
-		public JobTests(Work work) { w = work; }
+		public EndToEndTests(Work work) { w = work; }
 
 		[Fact]
 		public void SubtreeFromSuffixGivesFoldersContactsAndListWithExpandedMail()
@@ -59,9 +59,9 @@ namespace libLdapNet.Tests
 			string[] all = Dns(w.Slapd("search", S, "sub", "(objectClass=*)"));
 			Assert.Equal(new string[] { eva }, Dns(w.Slapd("search", S, "sub", "(sn:=Mala)", "cn")));
 			Assert.Equal("result: 0 SUCCESS\n", w.Slapd("search", S, "sub", "(sn:caseExactMatch:=mala)", "cn"));
-			string dn = w.Slapd("search", S, "sub", "(:dn:2.5.13.2:=Global contacts)", "cn");
-			Assert.Equal(all.Where(d => d.EndsWith(G)), Dns(dn));
-			Assert.EndsWith("result: 0 SUCCESS\n", dn);
+			string ldif = w.Slapd("search", S, "sub", "(:dn:2.5.13.2:=Global contacts)", "cn");
+			Assert.Equal(all.Where(d => d.EndsWith(G)), Dns(ldif));
+			Assert.EndsWith("result: 0 SUCCESS\n", ldif);
 		}
 
 		[Fact]
@@ -204,16 +204,16 @@ namespace libLdapNet.Tests
 			GWSession ses = w.Ses(w.CopyDb("links"));
 			gwLdapConfig cfg = gwLdapConfig.readConfig(w.Dir + "demo-mapp.xml");
 			cfg.MappingsCollection.recreateMappingConfigRoot(ses, 0x03, 0x07);
-			GWObjectBase[] roots = ses.RowsToObjects(ses.Select(new int[] { 1 }, new And(new Eq(8, ses.SystemUIDs.ConfigsFolderUID), new Eq(2, "LDAP mappings"))));
+			GWObjectBase[] roots = ses.RowsToObjects(ses.Select(new int[] { GWObjectDataClass.eProperty.UID }, new And(new Eq(GWObjectDataClass.eProperty.PrimeParent, ses.SystemUIDs.ConfigsFolderUID), new Eq((int)PropertyNameTags.ptName, "LDAP mappings"))));
 			Assert.Single(roots);
-			Assert.Equal(9, ses.Select(new int[] { 1 }, new Eq(5, (AnsiStringType)"GW.LDAPLINK")).Length);
+			Assert.Equal(9, ses.Select(new int[] { GWObjectDataClass.eProperty.UID }, new Eq(GWObjectDataClass.eProperty.DataClass, (AnsiStringType)"GW.LDAPLINK")).Length);
 			foreach (gwMappings m in cfg.MappingsCollection)
 			{
 				GWFolder f = new GWFolder(ses, m.getBaseUid());
 				Assert.Equal(m.Name, f.Name);
 				Assert.Equal(roots[0].UID, f.ParentFolder);
 			}
-			IEnumerable<RelSystemUID> links = ses.RowsToObjects(ses.Select(new int[] { 1 }, new Eq(8, cfg.MappingsCollection.DefaultMappings.getBaseUid())))
+			IEnumerable<RelSystemUID> links = ses.RowsToObjects(ses.Select(new int[] { GWObjectDataClass.eProperty.UID }, new Eq(GWObjectDataClass.eProperty.PrimeParent, cfg.MappingsCollection.DefaultMappings.getBaseUid())))
 				.Cast<GWLdapVirtualLink>().Select(l => l.RelativeLinkTarget).OrderBy(r => r);
 			Assert.Equal(new RelSystemUID[] { RelSystemUID.ruidGlobalContacts, RelSystemUID.ruidPublicContacts, RelSystemUID.ruidGroupwareSystem }, links);
 		}
