@@ -265,11 +265,11 @@ namespace Dalvavia.Ldap
 				tw.WriteLine();
 				tw.WriteLine();
 				tw.WriteLine("# Backend suffix");
-				tw.WriteLine("suffix \"" + GW602BackendDB.Suffix.Replace( "\\", "\\\\" ) + "\"" );
+				tw.WriteLine("suffix \"" + GW602BackendDB.Suffix?.Replace( "\\", "\\\\" ) + "\"" );
 				tw.WriteLine();
 				tw.WriteLine();
 				tw.WriteLine("# Mapping file between LDAP <=> GW Classes and attributes (XML file)");
-				tw.WriteLine("mapfile \"" + GW602BackendDB.MapFile.Replace( "\\", "\\\\" ) + "\"" );
+				tw.WriteLine("mapfile \"" + GW602BackendDB.MapFile?.Replace( "\\", "\\\\" ) + "\"" );
 				tw.WriteLine();
 			}
 		}
